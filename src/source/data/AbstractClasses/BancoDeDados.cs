@@ -1,6 +1,4 @@
-using calviFen.Globais;
 using calviFen.StandAlone.Resources.Class.Helpers;
-using calviFen.StandAlone.Resources.Class.Querys;
 using calviFen.Utils.Extensions;
 using Questor.Empresarial.Bibliotecas;
 using Questor.Empresarial.Bibliotecas.Criptografias;

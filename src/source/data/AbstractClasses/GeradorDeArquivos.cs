@@ -3,7 +3,6 @@ using System.Data.SqlClient;
 using Newtonsoft.Json;
 using System.IO;
 using System.Reflection;
-using calviFen.Globais;
 using System.Data;
 using System.Xml;
 

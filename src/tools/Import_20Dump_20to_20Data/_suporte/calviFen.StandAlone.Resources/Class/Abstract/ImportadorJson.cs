@@ -5,7 +5,7 @@ using System.Linq;
 using System.Text;
 using Newtonsoft.Json.Linq;
 using calviFen.Utils;
-using Mivorio.Empresarial.Bibliotecas.Criptografias;
+using Questor.Empresarial.Bibliotecas.Criptografias;
 using System.Reflection;
 
 namespace calviFen.StandAlone.Resources.Class.Abstract
