@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using calviFen.StandAlone;
 using calviFen.StandAlone.Resources.Class;
 using calviFen.Stubs.SqlServer;

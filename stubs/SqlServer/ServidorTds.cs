@@ -334,7 +334,13 @@ namespace calviFen.Stubs.SqlServer
                 return new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(bytes, 0)).AddTicks(BitConverter.ToUInt32(bytes, 4) * TimeSpan.TicksPerSecond / 300);
             if (tipo == 0x6D)
                 return bytes.Length == 8 ? BitConverter.ToDouble(bytes) : BitConverter.ToSingle(bytes);
-            return bytes.Reverse().Aggregate(0L, (numero, b) => numero << 8 | b) << (64 - 8 * bytes.Length) >> (64 - 8 * bytes.Length);
+            return bytes.Length switch
+            {
+                1 => bytes[0],
+                2 => BitConverter.ToInt16(bytes),
+                4 => BitConverter.ToInt32(bytes),
+                _ => BitConverter.ToInt64(bytes)
+            };
         }
 
         private static string Texto(byte[] dados, int inicio, int fim)
