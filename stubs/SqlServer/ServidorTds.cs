@@ -91,9 +91,6 @@ namespace calviFen.Stubs.SqlServer
                             return;
                     }
                 }
-                catch (EndOfStreamException)
-                {
-                }
                 catch (IOException)
                 {
                 }
