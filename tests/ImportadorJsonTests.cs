@@ -40,7 +40,7 @@ namespace calviFen.StandAlone.Tests
             var pasta = Pasta();
             File.WriteAllText(Path.Combine(pasta, "Dump_1.JSON"), json);
             var importador = new Importador(tabela, "Dump", pasta);
-            importador.ImportarESalvar();
+            Assert.Equal(0, BancoDeDadosTests.ConexoesNaoFechadas(importador.ImportarESalvar));
             Assert.Empty(Directory.GetFiles(pasta));
             return importador;
         }
@@ -55,6 +55,27 @@ namespace calviFen.StandAlone.Tests
             var linhas = importador.Linhas("SELECT * FROM TBL_TABELA_PRECOS_ITENS WHERE CD_TABELA_PRECO IN (1, 2) ORDER BY CD_TABELA_PRECO");
             Assert.Equal(new object[] { 1, 1, 11, 12.5, true, new DateTime(2026, 12, 10, 8, 30, 0), "novo" }, linhas[0]);
             Assert.Equal(new object[] { 2, 1, 20, 7.25, false, new DateTime(2026, 12, 11), DBNull.Value }, linhas[1]);
+        }
+
+        [Fact]
+        public void AtualizaORegistroDeChaveDecimal()
+        {
+            var importador = Importar("TBL_PDV_FAIXAS_DESCONTO", @"{""TBL_PDV_FAIXAS_DESCONTO"":{""row"":{""VL_FAIXA"":""100.5"",""PC_DESCONTO"":""7.5""}}}");
+
+            Assert.Equal(new[] { new object[] { 100.5, 7.5 } }, importador.Linhas("SELECT VL_FAIXA, PC_DESCONTO FROM TBL_PDV_FAIXAS_DESCONTO"));
+        }
+
+        [Fact]
+        public void MantemOArquivoDoRegistroQueNaoFoiGravado()
+        {
+            var pasta = Pasta();
+            File.WriteAllText(Path.Combine(pasta, "Dump_1.JSON"), @"{""TBL_TABELA_PRECOS_ITENS"":{""row"":{""CD_TABELA_PRECO"":""1"",""CD_ITEM"":""1"",""CD_PRODUTO"":""x""}}}");
+            File.WriteAllText(Path.Combine(pasta, "Dump_2.JSON"), @"{""TBL_TABELA_PRECOS_ITENS"":{""row"":{""CD_TABELA_PRECO"":""9"",""CD_ITEM"":""1"",""CD_PRODUTO"":""x""}}}");
+            File.WriteAllText(Path.Combine(pasta, "Usuarios_1.JSON"), @"{""TBL_USUARIOS"":{""row"":{""CD_USUARIO"":""x"",""DS_LOGIN"":""caixa"",""DS_SENHA"":""nova""}}}");
+            new Importador("TBL_TABELA_PRECOS_ITENS", "Dump", pasta).ImportarESalvar();
+            new Importador("TBL_USUARIOS", "Usuarios", pasta).ImportarESalvar();
+
+            Assert.Equal(3, Directory.GetFiles(pasta).Length);
         }
 
         [Fact]

@@ -81,8 +81,9 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
                 conexao = new SqlConnection(ConnectionString);
                 conexao.Open();
             }
-            catch
+            catch (Exception ex)
             {
+                Trace.WriteLine(ex.ToString());
                 conexao = null;
             }
             return conexao;
@@ -136,7 +137,8 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
         //Metodo que verifica se a conexão está aberta
         private bool ConnectionIsOpen()
         {
-            return CnBanco.State == ConnectionState.Open;
+            using (SqlConnection conexao = CnBanco)
+                return conexao.State == ConnectionState.Open;
         }
 
         ////Metodo que pega o Schema da tabela
@@ -144,10 +146,11 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
         protected Dictionary<string, SqlDbType> ObterSchemaDaTabela(string tabela)
         {
             Dictionary<string, SqlDbType> schema = new Dictionary<string, SqlDbType>();
+            SqlCommand cmd = null;
 
             try
             {
-                var cmd = CnBanco.CreateCommand();
+                cmd = CnBanco.CreateCommand();
                 {
                     cmd.CommandText = $"SELECT TOP 0 * FROM {tabela}";
                     cmd.CommandType = CommandType.Text;
@@ -164,7 +167,7 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
             }
             finally
             {
-                CnBanco.Close();
+                cmd?.Connection.Close();
             }
 
             return schema;
@@ -194,10 +197,11 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
             StringBuilder CampoSete = new StringBuilder();
             StringBuilder CampoTres = new StringBuilder();
             var valor = string.Empty;
+            SqlCommand cmd = null;
 
             try
             {
-                SqlCommand cmd = CnBanco.CreateCommand();
+                cmd = CnBanco.CreateCommand();
 
                 var chaves = Chaves.Where(t => tabela.Equals(t.Tabela)).AsEnumerable().Where(t => tabela.Equals(t.Tabela)).AsEnumerable().ToList();
                 foreach (var item in dados)
@@ -276,6 +280,7 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
                     catch (Exception e)
                     {
                         GravarLog($"Erro durando a tentativa de {ObterDescricaoDoMetodo(MethodBase.GetCurrentMethod())}. O Campo: {item.Key} gerou o erro {e.Message}", e.ToString(), MethodBase.GetCurrentMethod().Name);
+                        throw;
                     }
                 }
 
@@ -304,7 +309,7 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
                             cmd.Parameters.Add(new SqlParameter
                             {
                                 ParameterName = $"@{item.Coluna}",
-                                Value = item.Coluna.ToString()
+                                Value = dados[$"{item.Coluna}"].ToString().Replace(",", ".")
                             });
                         }
                         else
@@ -322,6 +327,7 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
                     catch (Exception e)
                     {
                         GravarLog($"Erro durando a tentativa de {ObterDescricaoDoMetodo(MethodBase.GetCurrentMethod())}. O Campo: {item.Coluna} gerou o erro: {e.Message}.", e.ToString(), MethodBase.GetCurrentMethod().Name);
+                        throw;
                     }
                 }
 
@@ -331,6 +337,11 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
             catch (Exception ex)
             {
                 GravarLog(ex.Message, ex.ToString(), MethodBase.GetCurrentMethod().Name);
+                throw;
+            }
+            finally
+            {
+                cmd?.Connection.Close();
             }
 
         }
@@ -344,7 +355,7 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
                 SqlCommand cmd = CnBanco.CreateCommand();
 
                 cmd.CommandText = $"SELECT * FROM dbo.{tabela}";
-                rs = cmd.ExecuteReader();
+                rs = cmd.ExecuteReader(CommandBehavior.CloseConnection);
             }
             catch (Exception ex)
             {
@@ -359,10 +370,11 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
         {
             var existe = false;
             var CampoAux = string.Empty;
+            SqlCommand cmd = null;
 
             try
             {
-                SqlCommand cmd = CnBanco.CreateCommand();
+                cmd = CnBanco.CreateCommand();
                 StringBuilder campoUm = new StringBuilder();
 
                 foreach (var item in Chaves.Where(t => tabela.Equals(t.Tabela)).ToList())
@@ -388,7 +400,7 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
                         cmd.Parameters.Add(new SqlParameter
                         {
                             ParameterName = $"@{item.Coluna}",
-                            Value = item.Coluna.ToString()
+                            Value = dados[$"{item.Coluna}"].ToString().Replace(",", ".")
                         });
                     }
                     else
@@ -414,7 +426,7 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
             }
             finally
             {
-                CnBanco.Close();
+                cmd?.Connection.Close();
             }
 
             return existe;
@@ -423,6 +435,7 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
         [Description("Remoção de Chave Estrangeira")]
         protected virtual void RemoverChaveEstrangeira(string tabela)
         {
+            SqlDataReader rs = null;
             try
             {
 
@@ -430,13 +443,14 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
                     this.CnBanco);
                 sql.Parameters.AddWithValue("@Tabela", tabela ?? string.Empty);
 
-                SqlDataReader rs = sql.ExecuteReader();
+                rs = sql.ExecuteReader(CommandBehavior.CloseConnection);
 
                 while (rs.Read())
                 {
                     SqlCommand cmd = CnBanco.CreateCommand();
                     cmd.CommandText = rs[0].ToString();
-                    cmd.ExecuteNonQuery();
+                    using (cmd.Connection)
+                        cmd.ExecuteNonQuery();
                 }
 
                 rs.Close();
@@ -444,6 +458,10 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
             catch (Exception ex)
             {
                 GravarLog(ex.Message, ex.ToString(), MethodBase.GetCurrentMethod().Name);
+            }
+            finally
+            {
+                rs?.Close();
             }
         }
 
@@ -453,7 +471,8 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
         {
             try
             {
-                new SqlCommand("DELETE FROM dbo." + tabela + " WHERE " + Clausula, this.CnBanco).ExecuteNonQuery();
+                using (SqlConnection conexao = this.CnBanco)
+                    new SqlCommand("DELETE FROM dbo." + tabela + " WHERE " + Clausula, conexao).ExecuteNonQuery();
             }
             catch (Exception ex)
             {
@@ -465,11 +484,12 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
         [Description("Organizar Sequência de Itens")]
         protected virtual void OrganizarSequencia(string tabela, string clausula)
         {
+            SqlDataReader rs = null;
             try
             {
                 SqlCommand comando = new SqlCommand($"SELECT * FROM dbo.{tabela} WHERE {clausula}", this.CnBanco);
                 SqlCommand cmd;
-                SqlDataReader rs = comando.ExecuteReader();
+                rs = comando.ExecuteReader(CommandBehavior.CloseConnection);
 
                 int i = 1;
 
@@ -478,7 +498,8 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
                     cmd = new SqlCommand("", this.CnBanco);
                     cmd.CommandText = $"UPDATE dbo.{tabela} SET CD_ITEM = {i} WHERE {clausula} AND CD_ITEM = @CD_ITEM_ATUAL";
                     cmd.Parameters.AddWithValue("@CD_ITEM_ATUAL", rs["CD_ITEM"]);
-                    cmd.ExecuteNonQuery();
+                    using (cmd.Connection)
+                        cmd.ExecuteNonQuery();
                     i++;
                 }
 
@@ -486,6 +507,10 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
             catch (Exception ex)
             {
                 GravarLog(ex.Message, ex.ToString(), MethodBase.GetCurrentMethod().Name);
+            }
+            finally
+            {
+                rs?.Close();
             }
         }
 
@@ -495,9 +520,10 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
         {
             bool marcador = false;
             var valor = string.Empty;
+            SqlCommand cmd = null;
             try
             {
-                SqlCommand cmd = CnBanco.CreateCommand();
+                cmd = CnBanco.CreateCommand();
 
                 marcador = Chaves.Any(t => t.Tabela == tabela && t.Identity == true ? true : false);
 
@@ -598,10 +624,11 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
             catch (Exception ex)
             {
                 GravarLog(ex.Message, ex.ToString(), MethodBase.GetCurrentMethod().Name);
+                throw;
             }
             finally
             {
-                CnBanco.Close();
+                cmd?.Connection.Close();
             }
 
         }
@@ -613,19 +640,20 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
         {
             try
             {
-                new SqlCommand(
-                        "INSERT INTO dbo.TBL_PDV_LOG_STANDALONE (DS_ERRO, DS_ERRO_COMPLETO, DS_FUNCAO,DT_CADASTRO) " +
-                        "VALUES (@DS_ERRO, @DS_ERRO_COMPLETO, @DS_FUNCAO, @DT_CADASTRO)",
-                        this.CnBanco)
-                {
-                    Parameters =
+                using (SqlConnection conexao = this.CnBanco)
+                    new SqlCommand(
+                            "INSERT INTO dbo.TBL_PDV_LOG_STANDALONE (DS_ERRO, DS_ERRO_COMPLETO, DS_FUNCAO,DT_CADASTRO) " +
+                            "VALUES (@DS_ERRO, @DS_ERRO_COMPLETO, @DS_FUNCAO, @DT_CADASTRO)",
+                            conexao)
                     {
-                        new SqlParameter {ParameterName = "@DS_ERRO", Value = Erro},
-                        new SqlParameter {ParameterName = "@DS_ERRO_COMPLETO", Value = ErroCompleto},
-                        new SqlParameter {ParameterName = "@DS_FUNCAO", Value = Funcao},
-                        new SqlParameter {ParameterName = "@DT_CADASTRO", Value = DateTime.Now}
-                    }
-                }.ExecuteNonQuery();
+                        Parameters =
+                        {
+                            new SqlParameter {ParameterName = "@DS_ERRO", Value = Erro},
+                            new SqlParameter {ParameterName = "@DS_ERRO_COMPLETO", Value = ErroCompleto},
+                            new SqlParameter {ParameterName = "@DS_FUNCAO", Value = Funcao},
+                            new SqlParameter {ParameterName = "@DT_CADASTRO", Value = DateTime.Now}
+                        }
+                    }.ExecuteNonQuery();
             }
             catch (Exception ex)
             {
@@ -636,7 +664,8 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
         //Metodo que executa uma consulta e projeta cada registro retornado
         public IEnumerable<T> GetData<T>(string query, Action<IDbCommand> parameterizer, Func<IDataRecord, T> selector)
         {
-            using (var cmd = CnBanco.CreateCommand())
+            using (var conexao = CnBanco)
+            using (var cmd = conexao.CreateCommand())
             {
                 parameterizer?.Invoke(cmd);
                 cmd.CommandText = query;
@@ -661,7 +690,8 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
         //EX. @coluna de registro único que inicia em 1 EX. CD_MATERIAL, CD_CLIENTE, CD_FILIAL etc
         private bool EhIdentity(string tabela, string coluna)
         {
-            using (var cmd = CnBanco.CreateCommand())
+            using (var conexao = CnBanco)
+            using (var cmd = conexao.CreateCommand())
             {
                 cmd.CommandText = @"
                     SELECT COLUMNPROPERTY(

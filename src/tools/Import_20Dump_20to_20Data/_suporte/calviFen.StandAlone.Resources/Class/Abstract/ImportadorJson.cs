@@ -238,6 +238,7 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
             catch (Exception e)
             {
                 this.GravarLog($"{DateTime.Now:yyyy-MM-dd HH:mm:ss};{tabelaDeTrabalho};{e.Message};", e.ToString(), System.Reflection.MethodBase.GetCurrentMethod().Name);
+                throw;
             }
         }
 
