@@ -54,7 +54,7 @@ namespace calviFen.StandAlone.Resources.Class
         #region GravarConfiguracoes
         public bool GravarConfiguracoes()
         {
-            bool toret = false;
+            bool gravou = false;
             try
             {
                 if (System.IO.File.Exists(Globais.DsCaminhoArquivoConfiguracao))
@@ -68,13 +68,13 @@ namespace calviFen.StandAlone.Resources.Class
                     gravadorXML.Flush();
                 }
 
-                toret = true;
+                gravou = true;
             }
             catch (Exception ex)
             {
                 this.GravarLog(ex.Message, ex.ToString(), System.Reflection.MethodBase.GetCurrentMethod().Name);
             }
-            return toret;
+            return gravou;
         }
         #endregion
 

@@ -188,14 +188,14 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
             return string.IsNullOrWhiteSpace(DescricaoDoMetodoEmExecucao) ? Metodo.Name : DescricaoDoMetodoEmExecucao;
         }
 
-        #region CRUD - GCDAFO - Global Create Delete Atualizar Remover Favor Obedecer <3
+        #region CRUD
 
         //Metodo de atualização de tabelas
         [Description("Atualização de Dados")]
         protected virtual void Atualizar(string tabela, Dictionary<string, object> dados)
         {
-            StringBuilder CampoSete = new StringBuilder();
-            StringBuilder CampoTres = new StringBuilder();
+            StringBuilder ClausulaSet = new StringBuilder();
+            StringBuilder ClausulaWhere = new StringBuilder();
             var valor = string.Empty;
             SqlCommand cmd = null;
 
@@ -214,10 +214,10 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
                         if (EhIdentity(tabela, item.Key))
                             continue;
 
-                        if (string.IsNullOrEmpty(CampoSete.ToString()))
-                            CampoSete.Append(string.Format("{0} = {1}", item.Key, $"@{item.Key}_NEWVALUE"));
+                        if (string.IsNullOrEmpty(ClausulaSet.ToString()))
+                            ClausulaSet.Append(string.Format("{0} = {1}", item.Key, $"@{item.Key}_NEWVALUE"));
                         else
-                            CampoSete.Append(",\n").Append($"\t{item.Key} = {$"@{item.Key}_NEWVALUE"}");
+                            ClausulaSet.Append(",\n").Append($"\t{item.Key} = {$"@{item.Key}_NEWVALUE"}");
 
                         if (TiposDeDadosDaTabela[$"{item.Key}"] == SqlDbType.Bit)
                         {
@@ -290,10 +290,10 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
                     try
                     {
 
-                        if (string.IsNullOrEmpty(CampoTres.ToString()))
-                            CampoTres.Append(string.Format("{0} = {1}", item.Coluna, $"@{item.Coluna}"));
+                        if (string.IsNullOrEmpty(ClausulaWhere.ToString()))
+                            ClausulaWhere.Append(string.Format("{0} = {1}", item.Coluna, $"@{item.Coluna}"));
                         else
-                            CampoTres.Append(string.Format("\n\tAND {0} = {1}", item.Coluna, $"@{item.Coluna}"));
+                            ClausulaWhere.Append(string.Format("\n\tAND {0} = {1}", item.Coluna, $"@{item.Coluna}"));
 
                         if (TiposDeDadosDaTabela[$"{item.Coluna}"] == SqlDbType.Bit)
                         {
@@ -331,7 +331,7 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
                     }
                 }
 
-                cmd.CommandText = $"UPDATE {tabela} SET {CampoSete.ToString()} \nWHERE {CampoTres.ToString()}";
+                cmd.CommandText = $"UPDATE {tabela} SET {ClausulaSet.ToString()} \nWHERE {ClausulaWhere.ToString()}";
                 cmd.ExecuteNonQuery();
             }
             catch (Exception ex)
@@ -369,22 +369,22 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
         protected virtual bool VerificaSeRegistroExiste(string tabela, Dictionary<string, object> dados)
         {
             var existe = false;
-            var CampoAux = string.Empty;
+            var ColunaAtual = string.Empty;
             SqlCommand cmd = null;
 
             try
             {
                 cmd = CnBanco.CreateCommand();
-                StringBuilder campoUm = new StringBuilder();
+                StringBuilder clausulaWhere = new StringBuilder();
 
                 foreach (var item in Chaves.Where(t => tabela.Equals(t.Tabela)).ToList())
                 {
-                    CampoAux = item.Coluna;
+                    ColunaAtual = item.Coluna;
 
-                    if (string.IsNullOrEmpty(campoUm.ToString()))
-                        campoUm.Append(string.Format("{0} = {1}", item.Coluna, $"@{item.Coluna}")).AppendLine();
+                    if (string.IsNullOrEmpty(clausulaWhere.ToString()))
+                        clausulaWhere.Append(string.Format("{0} = {1}", item.Coluna, $"@{item.Coluna}")).AppendLine();
                     else
-                        campoUm.Append(string.Format("AND {0} = {1}", item.Coluna, $"@{item.Coluna}")).AppendLine();
+                        clausulaWhere.Append(string.Format("AND {0} = {1}", item.Coluna, $"@{item.Coluna}")).AppendLine();
 
                     if (TiposDeDadosDaTabela[$"{item.Coluna}"] == SqlDbType.Bit)
                     {
@@ -416,13 +416,13 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
 
                 }
 
-                cmd.CommandText = $"SELECT * FROM {tabela} WHERE {campoUm.ToString()}";
+                cmd.CommandText = $"SELECT * FROM {tabela} WHERE {clausulaWhere.ToString()}";
                 existe = cmd.ExecuteReader().HasRows;
 
             }
             catch (Exception ex)
             {
-                GravarLog($"Campo: {CampoAux};{ex.Message}", ex.ToString(), MethodBase.GetCurrentMethod().Name);
+                GravarLog($"Campo: {ColunaAtual};{ex.Message}", ex.ToString(), MethodBase.GetCurrentMethod().Name);
             }
             finally
             {
@@ -518,16 +518,16 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
         [Description("Inserção de Dados")]
         protected virtual void Inserir(string tabela, string SqlQuery, Dictionary<string, object> dados)
         {
-            bool marcador = false;
+            bool possuiIdentity = false;
             var valor = string.Empty;
             SqlCommand cmd = null;
             try
             {
                 cmd = CnBanco.CreateCommand();
 
-                marcador = Chaves.Any(t => t.Tabela == tabela && t.Identity == true ? true : false);
+                possuiIdentity = Chaves.Any(t => t.Tabela == tabela && t.Identity == true ? true : false);
 
-                if (tabela != "TBL_MATERIAIS_DADOS_ADICIONAIS" && marcador)
+                if (tabela != "TBL_MATERIAIS_DADOS_ADICIONAIS" && possuiIdentity)
                 {
                     cmd.CommandText = $"SET IDENTITY_INSERT DBO.{tabela} ON;";
                     cmd.ExecuteNonQuery();
@@ -614,7 +614,7 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
 
                 cmd.ExecuteNonQuery();
 
-                if (tabela != "TBL_MATERIAIS_DADOS_ADICIONAIS" && marcador)
+                if (tabela != "TBL_MATERIAIS_DADOS_ADICIONAIS" && possuiIdentity)
                 {
                     cmd.CommandText = string.Empty;
                     cmd.CommandText = $"SET IDENTITY_INSERT DBO.{tabela} OFF;";

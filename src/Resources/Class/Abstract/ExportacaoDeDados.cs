@@ -10,7 +10,7 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
         /// <summary>
         /// Método que deve ser sobrescrito por todos os exportadores.
         /// </summary>
-        #region CarregarConfiguracoes
+        #region ExportarDados
         public abstract void ExportarDados();
 
         /// <summary>
