@@ -203,12 +203,12 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
             {
                 cmd = CnBanco.CreateCommand();
 
-                var chaves = Chaves.Where(t => tabela.Equals(t.Tabela)).AsEnumerable().Where(t => tabela.Equals(t.Tabela)).AsEnumerable().ToList();
+                var chaves = Chaves.Where(t => tabela.Equals(t.Tabela)).ToList();
                 foreach (var item in dados)
                 {
                     try
                     {
-                        if (chaves.Where(t2 => t2.Coluna.Contains(item.Key)).AsEnumerable().ToList().Count > 0)
+                        if (chaves.Any(t2 => t2.Coluna.Contains(item.Key)))
                             continue;
 
                         if (EhIdentity(tabela, item.Key))
@@ -217,17 +217,17 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
                         if (string.IsNullOrEmpty(ClausulaSet.ToString()))
                             ClausulaSet.Append(string.Format("{0} = {1}", item.Key, $"@{item.Key}_NEWVALUE"));
                         else
-                            ClausulaSet.Append(",\n").Append($"\t{item.Key} = {$"@{item.Key}_NEWVALUE"}");
+                            ClausulaSet.Append(",\n").Append($"\t{item.Key} = @{item.Key}_NEWVALUE");
 
-                        if (TiposDeDadosDaTabela[$"{item.Key}"] == SqlDbType.Bit)
+                        if (TiposDeDadosDaTabela[item.Key] == SqlDbType.Bit)
                         {
                             if ("1".Equals(item.Value) || "0".Equals(item.Value))
                             {
                                 cmd.Parameters.Add(new SqlParameter
                                 {
                                     ParameterName = $"@{item.Key}_NEWVALUE",
-                                    SqlDbType = TiposDeDadosDaTabela[$"{item.Key}"],
-                                    Value = item.Value.ToString().Equals("1") ? true : false
+                                    SqlDbType = TiposDeDadosDaTabela[item.Key],
+                                    Value = item.Value.ToString().Equals("1")
                                 });
                             }
                             else
@@ -235,13 +235,13 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
                                 cmd.Parameters.Add(new SqlParameter
                                 {
                                     ParameterName = $"@{item.Key}_NEWVALUE",
-                                    SqlDbType = TiposDeDadosDaTabela[$"{item.Key}"],
-                                    Value = item.Value.ToString().Equals("True") ? true : false
+                                    SqlDbType = TiposDeDadosDaTabela[item.Key],
+                                    Value = item.Value.ToString().Equals("True")
                                 }
                                 );
                             }
                         }
-                        else if (TiposDeDadosDaTabela[$"{item.Key}"] == SqlDbType.Decimal || TiposDeDadosDaTabela[$"{item.Key}"] == SqlDbType.Real)
+                        else if (TiposDeDadosDaTabela[item.Key] == SqlDbType.Decimal || TiposDeDadosDaTabela[item.Key] == SqlDbType.Real)
                         {
                             valor = item.Value.ToString().Replace(",", ".");
 
@@ -258,7 +258,7 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
                                 cmd.Parameters.Add(new SqlParameter
                                 {
                                     ParameterName = $"@{item.Key}_NEWVALUE",
-                                    SqlDbType = TiposDeDadosDaTabela[$"{item.Key}"],
+                                    SqlDbType = TiposDeDadosDaTabela[item.Key],
                                     Value = DBNull.Value
                                 });
                             }
@@ -267,7 +267,7 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
                                 cmd.Parameters.Add(new SqlParameter
                                 {
                                     ParameterName = $"@{item.Key}_NEWVALUE",
-                                    SqlDbType = TiposDeDadosDaTabela[$"{item.Key}"],
+                                    SqlDbType = TiposDeDadosDaTabela[item.Key],
                                     Value = item.Value.ToString()
                                 }
                                 );
@@ -295,21 +295,21 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
                         else
                             ClausulaWhere.Append(string.Format("\n\tAND {0} = {1}", item.Coluna, $"@{item.Coluna}"));
 
-                        if (TiposDeDadosDaTabela[$"{item.Coluna}"] == SqlDbType.Bit)
+                        if (TiposDeDadosDaTabela[item.Coluna] == SqlDbType.Bit)
                         {
                             cmd.Parameters.Add(new SqlParameter
                             {
                                 ParameterName = $"@{item.Coluna}",
-                                SqlDbType = TiposDeDadosDaTabela[$"{item.Coluna}"],
-                                Value = "1".Equals(dados[$"{item.Coluna}"]) ? true : false
+                                SqlDbType = TiposDeDadosDaTabela[item.Coluna],
+                                Value = "1".Equals(dados[item.Coluna])
                             });
                         }
-                        else if (TiposDeDadosDaTabela[$"{item.Coluna}"] == SqlDbType.Decimal || TiposDeDadosDaTabela[$"{item.Coluna}"] == SqlDbType.Real)
+                        else if (TiposDeDadosDaTabela[item.Coluna] == SqlDbType.Decimal || TiposDeDadosDaTabela[item.Coluna] == SqlDbType.Real)
                         {
                             cmd.Parameters.Add(new SqlParameter
                             {
                                 ParameterName = $"@{item.Coluna}",
-                                Value = dados[$"{item.Coluna}"].ToString().Replace(",", ".")
+                                Value = dados[item.Coluna].ToString().Replace(",", ".")
                             });
                         }
                         else
@@ -317,8 +317,8 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
                             cmd.Parameters.Add(new SqlParameter
                             {
                                 ParameterName = $"@{item.Coluna}",
-                                SqlDbType = TiposDeDadosDaTabela[$"{item.Coluna}"],
-                                Value = dados[$"{item.Coluna}"]
+                                SqlDbType = TiposDeDadosDaTabela[item.Coluna],
+                                Value = dados[item.Coluna]
                             }
                             );
                         }
@@ -331,7 +331,7 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
                     }
                 }
 
-                cmd.CommandText = $"UPDATE {tabela} SET {ClausulaSet.ToString()} \nWHERE {ClausulaWhere.ToString()}";
+                cmd.CommandText = $"UPDATE {tabela} SET {ClausulaSet} \nWHERE {ClausulaWhere}";
                 cmd.ExecuteNonQuery();
             }
             catch (Exception ex)
@@ -386,21 +386,21 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
                     else
                         clausulaWhere.Append(string.Format("AND {0} = {1}", item.Coluna, $"@{item.Coluna}")).AppendLine();
 
-                    if (TiposDeDadosDaTabela[$"{item.Coluna}"] == SqlDbType.Bit)
+                    if (TiposDeDadosDaTabela[item.Coluna] == SqlDbType.Bit)
                     {
                         cmd.Parameters.Add(new SqlParameter
                         {
                             ParameterName = $"@{item.Coluna}",
-                            SqlDbType = TiposDeDadosDaTabela[$"{item.Coluna}"],
-                            Value = "1".Equals(dados[$"{item.Coluna}"]) ? true : false
+                            SqlDbType = TiposDeDadosDaTabela[item.Coluna],
+                            Value = "1".Equals(dados[item.Coluna])
                         });
                     }
-                    else if (TiposDeDadosDaTabela[$"{item.Coluna}"] == SqlDbType.Decimal || TiposDeDadosDaTabela[$"{item.Coluna}"] == SqlDbType.Real)
+                    else if (TiposDeDadosDaTabela[item.Coluna] == SqlDbType.Decimal || TiposDeDadosDaTabela[item.Coluna] == SqlDbType.Real)
                     {
                         cmd.Parameters.Add(new SqlParameter
                         {
                             ParameterName = $"@{item.Coluna}",
-                            Value = dados[$"{item.Coluna}"].ToString().Replace(",", ".")
+                            Value = dados[item.Coluna].ToString().Replace(",", ".")
                         });
                     }
                     else
@@ -408,15 +408,15 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
                         cmd.Parameters.Add(new SqlParameter
                         {
                             ParameterName = $"@{item.Coluna}",
-                            SqlDbType = TiposDeDadosDaTabela[$"{item.Coluna}"],
-                            Value = dados[$"{item.Coluna}"]
+                            SqlDbType = TiposDeDadosDaTabela[item.Coluna],
+                            Value = dados[item.Coluna]
                         }
                         );
                     }
 
                 }
 
-                cmd.CommandText = $"SELECT * FROM {tabela} WHERE {clausulaWhere.ToString()}";
+                cmd.CommandText = $"SELECT * FROM {tabela} WHERE {clausulaWhere}";
                 existe = cmd.ExecuteReader().HasRows;
 
             }
@@ -525,7 +525,7 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
             {
                 cmd = CnBanco.CreateCommand();
 
-                possuiIdentity = Chaves.Any(t => t.Tabela == tabela && t.Identity == true ? true : false);
+                possuiIdentity = Chaves.Any(t => t.Tabela == tabela && t.Identity);
 
                 if (tabela != "TBL_MATERIAIS_DADOS_ADICIONAIS" && possuiIdentity)
                 {
@@ -533,21 +533,21 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
                     cmd.ExecuteNonQuery();
                 }
 
-                cmd.CommandText = string.Format(SqlQuery);
+                cmd.CommandText = SqlQuery;
 
                 foreach (var item in dados)
                 {
                     try
                     {
-                        if (TiposDeDadosDaTabela[$"{item.Key}"] == SqlDbType.Bit)
+                        if (TiposDeDadosDaTabela[item.Key] == SqlDbType.Bit)
                         {
                             if ("1".Equals(item.Value) || "0".Equals(item.Value))
                             {
                                 cmd.Parameters.Add(new SqlParameter
                                 {
                                     ParameterName = $"@{item.Key}",
-                                    SqlDbType = TiposDeDadosDaTabela[$"{item.Key}"],
-                                    Value = "1".Equals(item.Value) ? true : false
+                                    SqlDbType = TiposDeDadosDaTabela[item.Key],
+                                    Value = "1".Equals(item.Value)
                                 });
                             }
                             else
@@ -555,13 +555,13 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
                                 cmd.Parameters.Add(new SqlParameter
                                 {
                                     ParameterName = $"@{item.Key}",
-                                    SqlDbType = TiposDeDadosDaTabela[$"{item.Key}"],
-                                    Value = "True".Equals(item.Value) ? true : false
+                                    SqlDbType = TiposDeDadosDaTabela[item.Key],
+                                    Value = "True".Equals(item.Value)
                                 }
                                 );
                             }
                         }
-                        else if (TiposDeDadosDaTabela[$"{item.Key}"] == SqlDbType.Decimal || TiposDeDadosDaTabela[$"{item.Key}"] == SqlDbType.Real)
+                        else if (TiposDeDadosDaTabela[item.Key] == SqlDbType.Decimal || TiposDeDadosDaTabela[item.Key] == SqlDbType.Real)
                         {
                             valor = item.Value.ToString().Replace(",", ".");
 
@@ -571,7 +571,7 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
                                 Value = valor
                             });
                         }
-                        else if (TiposDeDadosDaTabela[$"{item.Key}"] == SqlDbType.DateTime || TiposDeDadosDaTabela[$"{item.Key}"] == SqlDbType.DateTime2)
+                        else if (TiposDeDadosDaTabela[item.Key] == SqlDbType.DateTime || TiposDeDadosDaTabela[item.Key] == SqlDbType.DateTime2)
                         {
                             DateTime dataFormatada;
                             valor = item.Value.ToString();
@@ -592,7 +592,7 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
                                 {
                                     ParameterName = $"@{item.Key}",
                                     Value = DBNull.Value
-                                }); ;
+                                });
                             }
                         }
                         else
@@ -600,7 +600,7 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
                             cmd.Parameters.Add(new SqlParameter
                             {
                                 ParameterName = $"@{item.Key}",
-                                SqlDbType = TiposDeDadosDaTabela[$"{item.Key}"],
+                                SqlDbType = TiposDeDadosDaTabela[item.Key],
                                 Value = item.Value
                             }
                             );
@@ -616,7 +616,6 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
 
                 if (tabela != "TBL_MATERIAIS_DADOS_ADICIONAIS" && possuiIdentity)
                 {
-                    cmd.CommandText = string.Empty;
                     cmd.CommandText = $"SET IDENTITY_INSERT DBO.{tabela} OFF;";
                     cmd.ExecuteNonQuery();
                 }
