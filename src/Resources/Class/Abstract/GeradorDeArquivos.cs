@@ -54,7 +54,7 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
                 doc.LoadXml(xml);
 
                 string jsonText = JsonConvert.SerializeXmlNode(doc);
-                string jsonSubstituir = '{' + Convert.ToChar(34).ToString() + "@xsi:nil" + Convert.ToChar(34).ToString() + ":" + Convert.ToChar(34).ToString() + "true" + Convert.ToChar(34).ToString() + '}';
+                string jsonSubstituir = "{\"@xsi:nil\":\"true\"}";
                 jsonText = jsonText.Replace(jsonSubstituir, "null");
                 return jsonText;
             }

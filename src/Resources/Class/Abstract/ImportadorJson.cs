@@ -45,7 +45,7 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
 
                 Dictionary<string, List<string>> arquivosParaImportacao = new Dictionary<string, List<string>>();
                 Importacao.ToList().ForEach(
-                    importa => { arquivosParaImportacao.Add(importa.Key, ObterListaDeArquivos(importa.Value).AsParallel().ToList()); }
+                    importa => { arquivosParaImportacao.Add(importa.Key, ObterListaDeArquivos(importa.Value)); }
                 );
                 
                 ProcessarImportacao(arquivosParaImportacao);
@@ -160,10 +160,8 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
         /// </summary>
         protected virtual void ProcessarImportacaoDoArquivo(string TabelaDeTrabalho, string fileLog, string arquivo)
         {
-            var arquivoAtualProcessado = string.Empty;
             try
             {
-                arquivoAtualProcessado = arquivo;
                 if (File.Exists(arquivo))
                 {
                     string sJson;
@@ -203,7 +201,7 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
             }
             catch (Exception e)
             {
-                this.GravarLog($"{DateTime.Now:yyyy-MM-dd HH:mm:ss};{TabelaDeTrabalho};{arquivoAtualProcessado};{e.Message}", e.ToString(), System.Reflection.MethodBase.GetCurrentMethod().Name);
+                this.GravarLog($"{DateTime.Now:yyyy-MM-dd HH:mm:ss};{TabelaDeTrabalho};{arquivo};{e.Message}", e.ToString(), System.Reflection.MethodBase.GetCurrentMethod().Name);
             }
         }
 
@@ -213,12 +211,9 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
             {
                 var criptografia = new CriptografiaServico();
 
-                if (field.TryGetValue("DS_SENHA", out object senhaValueObj))
+                if (field.TryGetValue("DS_SENHA", out object senha))
                 {
-                    string senhaValue = senhaValueObj?.ToString();
-
-                    string senhaCriptografada = criptografia.Cifra(senhaValue);
-                    field["DS_SENHA"] = senhaCriptografada;
+                    field["DS_SENHA"] = criptografia.Cifra(senha?.ToString());
                 }
 
                 if (VerificaSeRegistroExiste(tabelaDeTrabalho, field))
@@ -279,12 +274,11 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
                         cod += where[c].OnlyNumbers();
                     }
                 }
-                if (!cod.Equals(' ') && !cod.Equals(""))
+                if (!cod.Equals(""))
                     break;
             }
 
-            string toRet = $"{chave} = {cod}";
-            return toRet;
+            return $"{chave} = {cod}";
         }
 
         private void ImportadosComSucesso(string arquivo)
@@ -295,8 +289,7 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
                 string nomeArquivo = Path.GetFileName(arquivo);
                 string destinoEArquivo = $"{pathDestino}\\{nomeArquivo}";
 
-                var dataPath = new FileInfo(arquivo);
-                string arquivoExtensao = dataPath.Extension;
+                string arquivoExtensao = Path.GetExtension(arquivo);
 
                 if (".JSON".Equals(arquivoExtensao))
                 {
@@ -355,8 +348,7 @@ namespace calviFen.StandAlone.Resources.Class.Abstract
         protected virtual List<string> ObterListaDeArquivos(string arquivo)
         {
             return Directory.GetFiles(Configuracoes.CaminhoImportacao,
-                arquivo.Contains("JSON") ? $"{arquivo}" : $"{arquivo}*.JSON", SearchOption.AllDirectories).AsParallel()
-                .AsEnumerable().ToList();
+                arquivo.Contains("JSON") ? arquivo : $"{arquivo}*.JSON", SearchOption.AllDirectories).ToList();
         }
         #endregion
     }
